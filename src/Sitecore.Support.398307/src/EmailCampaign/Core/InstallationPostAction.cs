@@ -88,8 +88,7 @@ namespace Sitecore.Support.Modules.EmailCampaign.Core
           secureString += (char)(buffer[0] % 58 + 65);
         }
       }
-      var result = secureString.Insert(10, "$subscriber$").Insert(30, "$date$");
-      return result;
+      return secureString.Insert(10, "$subscriber$").Insert(30, "$date$");
     }
 
     private void ModifySecurityKey()
