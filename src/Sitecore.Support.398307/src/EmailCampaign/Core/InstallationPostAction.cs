@@ -355,10 +355,10 @@ namespace Sitecore.Support.Modules.EmailCampaign.Core
       var contentSearchAssembly = Convert.ToInt32(About.Version.Substring(0, 1)) >= 7 ? Assembly.LoadFrom(new Uri(Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + @"\Sitecore.ContentSearch.dll").LocalPath) : null;
       if (contentSearchAssembly != null)
       {
-        var indexesProperty = contentSearchAssembly.GetType("Sitecore.ContentSearch.ContentSearchManager").GetProperty("Indexes").GetValue(null) as IEnumerable<object>;
-        if (indexesProperty != null)
+        var indexes = contentSearchAssembly.GetType("Sitecore.ContentSearch.ContentSearchManager").GetProperty("Indexes").GetValue(null) as IEnumerable<object>;
+        if (indexes != null)
         {
-          foreach (var index in indexesProperty)
+          foreach (var index in indexes)
           {
             index.GetType().GetMethod(methodName).Invoke(index, null);
           }
