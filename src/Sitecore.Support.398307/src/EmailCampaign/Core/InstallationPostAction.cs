@@ -252,8 +252,7 @@ namespace Sitecore.Support.Modules.EmailCampaign.Core
 
           if (RolesInRolesManager.RolesInRolesSupported)
           {
-            List<Role> userRoles = new List<Role>() { usersRole, advancedUsersRole };
-            AddToSitecoreRoles(userRoles);
+            AddToSitecoreRoles(roles);
           }
         }
       }
