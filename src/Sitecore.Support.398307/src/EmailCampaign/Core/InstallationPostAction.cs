@@ -259,7 +259,7 @@ namespace Sitecore.Support.Modules.EmailCampaign.Core
     }
 
     /// <summary>
-    /// Adda the Design Importer rights for each role.
+    /// Adds the Design Importer rights for each role.
     /// </summary>
     /// <param name="roles"></param>
     public void AddDesignImporterRights(List<Role> roles)
